@@ -25,7 +25,7 @@ namespace LordeRex.Poker
         /// Static, so every instance shares this one protocol tree for reading and building
         /// packets, and HandleModulToken may replace it.
         /// </summary>
-        public static Node MainNode = (Node)Network.Protocol.StandardTree;
+        public static Node MainNode = (Node)Protocol.StandardTree;
 
         public event EventHandler<ProgressChangedEventArgs> OnProgressChanged;
         /// <summary>

@@ -111,5 +111,38 @@ namespace Tests
             _SitOut.OnReceive(ModuleToken("CHANGE_PROTOCOL", "PROTOCOL_DATA", Protocol.StandardTree));
             Assert.Equal(((Node)StandIn.Tree).Hash, SitOut.MainNode.Hash);
         }
+
+        [Fact]
+        public void CloseOnRequestLeavesTheRoomAndEndsQuietly()
+        {
+            GSConnection connection = StartGame("otp");
+            Until(() => _SitOut.IsRegister);
+            connection.Close();
+            Until(() => Printed("Tester left") == 1);
+            // The receive thread meets the closed socket meanwhile; the test process lives on.
+            Thread.Sleep(200);
+            Assert.DoesNotContain("Tester", _Server.Players);
+        }
+
+        [Fact]
+        public void StartConnectionAfterCloseLogsInAgain()
+        {
+            GSConnection connection = StartGame("otp");
+            Until(() => _SitOut.IsRegister);
+            connection.Close();
+            Thread.Sleep(200);
+            connection.StartConnection();
+            Until(() => Printed("Tester logged in") == 2 && connection.IsLoggedIn);
+        }
+
+        [Fact]
+        public void ServerClosingTheStreamClosesTheConnection()
+        {
+            GSConnection connection = StartGame("otp");
+            Until(() => _SitOut.IsRegister);
+            _Server.Dispose();
+            Until(() => !connection.ContinueReceive);
+            Assert.False(connection.Send(Paket.JoinRoom(StandIn.GameId)));
+        }
     }
 }

@@ -78,9 +78,14 @@ namespace KnuddelsGameServerConnection
         public void Close()
         {
             // LeaveRoom must be sent before ContinueReceive is cleared, since Send drops anything
-            // after that.
+            // after that. Both flags are cleared first, so a failed Send's own Close sends nothing
+            // and a restart confirms the protocol and logs in anew.
+            ProtocolIsChecked = false;
             if (IsLoggedIn)
+            {
+                IsLoggedIn = false;
                 Send(Paket.LeaveRoom(GameId));
+            }
 
             ContinueReceive = false;
 
@@ -107,10 +112,10 @@ namespace KnuddelsGameServerConnection
                 {
                     node = MainNode.Read(FromServer.ReadNodePaket(_NStream));
                 }
-                catch (EndOfStreamException)
+                catch (IOException)
                 {
-                    // Thrown when the server closes the stream; the loop ends and Close runs
-                    // below.
+                    // Thrown when the server closes the stream or Close on request drops the
+                    // socket during a read; the loop ends and Close runs below.
                     break;
                 }
               

@@ -54,8 +54,7 @@ namespace KNLib
 
         public void Send(string pToken)
         {
-            lock (_Writer)
-                _Writer.Write(pToken);
+            _Writer.Write(pToken);
         }
 
         public virtual void OnReceive(string pToken)

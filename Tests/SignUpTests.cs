@@ -130,9 +130,26 @@ namespace Tests
             GSConnection connection = StartGame("otp");
             Until(() => _SitOut.IsRegister);
             connection.Close();
-            Thread.Sleep(200);
             connection.StartConnection();
             Until(() => Printed("Tester logged in") == 2 && connection.IsLoggedIn);
+        }
+
+        [Fact]
+        public void RefusedConnectionEndsQuietlyAndALaterStartConnects()
+        {
+            int port = _Server.GamePort;
+            _Server.Dispose();
+            _SitOut.Login("Tester", "<password>", "Poker Stundenfinale");
+            var connection = new GSConnection(_SitOut, port, "otp", StandIn.GameId);
+            connection.StartConnection();
+            Thread.Sleep(200);
+            using (var server = new StandIn(0, port))
+            {
+                lock (server.Passwords)
+                    server.Passwords["Tester"] = "otp";
+                connection.StartConnection();
+                Until(() => connection.IsLoggedIn);
+            }
         }
 
         [Fact]

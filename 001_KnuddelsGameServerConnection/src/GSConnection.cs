@@ -2,8 +2,8 @@
  * Runs one client session on a background thread: the Receive loop connects, confirms the protocol
  * hash, waits for the server's protocol reply, sends the login, then forwards every decoded node
  * to the IConnection host. Encoding and decoding go through the static MainNode tree. Send frames
- * each node with a length prefix. Close, reached on request, at end of stream or on a write
- * failure, drops the socket so StartConnection can run again.
+ * each node with a length prefix. Close, reached on request, at end of stream, on a refused
+ * connect or on a write failure, drops the socket so StartConnection can run again.
  */
 using System;
 using System.Text;
@@ -102,20 +102,33 @@ namespace KnuddelsGameServerConnection
 
         private void Receive()
         {
-            if (!ConnectIfNot())
+            try
+            {
+                if (!ConnectIfNot())
+                    return;
+            }
+            catch (SocketException)
+            {
+                // The server refused or can't be reached; Close clears the thread field, so a
+                // later StartConnection tries again.
+                Close();
                 return;
+            }
 
-            while (ContinueReceive)
+            // After Close on request this thread is no longer the connection's own, so it
+            // neither reads from nor closes a socket that a restart opened meanwhile.
+            while (ContinueReceive && _ConnectionThread == Thread.CurrentThread)
             {
                 Node node;
                 try
                 {
                     node = MainNode.Read(FromServer.ReadNodePaket(_NStream));
                 }
-                catch (IOException)
+                catch (Exception ex) when (ex is IOException || !ContinueReceive)
                 {
-                    // Thrown when the server closes the stream or Close on request drops the
-                    // socket during a read; the loop ends and Close runs below.
+                    // Thrown when the server closes the stream, or when Close on request drops,
+                    // disposes or clears the stream during a read; the loop ends, and Close runs
+                    // below unless it ran on request.
                     break;
                 }
               
@@ -145,7 +158,8 @@ namespace KnuddelsGameServerConnection
 
                 _ICon.OnReceivePaket(this, node);
             }
-            Close();
+            if (_ConnectionThread == Thread.CurrentThread)
+                Close();
         }
 
         public bool Send(Node pNode)

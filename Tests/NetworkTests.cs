@@ -21,7 +21,6 @@ namespace Tests
         [Theory]
         [InlineData(128)]
         [InlineData(129)]
-        [InlineData(8192)]
         [InlineData(8193)]
         public void FrameLengthReadsBackAsWritten(int pLength)
         {

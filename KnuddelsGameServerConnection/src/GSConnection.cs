@@ -173,12 +173,12 @@ namespace KnuddelsGameServerConnection
 
                 Debug.WriteLine("[{0}] Sending: " + pNode.Name, Port);
                 byte[] nodeData = MainNode.GetBytes(pNode);
-                byte[] data_byte_length = ToServer.WriteLength(nodeData.Length);
+                byte[] lengthPrefix = ToServer.WriteLength(nodeData.Length);
 
                 // Prefix and body share one buffer so each frame goes out in a single write.
-                var send = new byte[nodeData.Length + data_byte_length.Length];
-                data_byte_length.CopyTo(send, 0);
-                nodeData.CopyTo(send, data_byte_length.Length);
+                var send = new byte[nodeData.Length + lengthPrefix.Length];
+                lengthPrefix.CopyTo(send, 0);
+                nodeData.CopyTo(send, lengthPrefix.Length);
 
                 _NStream.Write(send, 0, send.Length);
                 _NStream.Flush();

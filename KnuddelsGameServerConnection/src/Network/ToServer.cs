@@ -7,7 +7,7 @@ namespace KnuddelsGameServerConnection.Network
     {
         public static byte[] WriteLength(int pLength)
         {
-            byte[] barray = null;
+            byte[] lengthBytes = null;
 
             // Zero gives null. For 200, 199 is stored: one extra byte, so 167 then 199>>5, which
             // is 6.
@@ -17,13 +17,13 @@ namespace KnuddelsGameServerConnection.Network
                     return new byte[] { (byte)pLength };
                 int value = 0;
                 for (; (32 << ((value + 1) * 8)) <= pLength; value++);                    
-                barray = new byte[value + 2];
+                lengthBytes = new byte[value + 2];
                 value++;
-                barray[0] = (byte)((value << 5) | 128 | (pLength & 31));
-                for (int i = 1; i < barray.Length; i++)
-                    barray[i] = (byte)(pLength >> ((i - 1) * 8 + 5));
+                lengthBytes[0] = (byte)((value << 5) | 128 | (pLength & 31));
+                for (int i = 1; i < lengthBytes.Length; i++)
+                    lengthBytes[i] = (byte)(pLength >> ((i - 1) * 8 + 5));
             }
-            return barray;
+            return lengthBytes;
         }
     }
 }

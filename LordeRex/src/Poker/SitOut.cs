@@ -105,8 +105,8 @@ namespace LordeRex.Poker
                     ProgressChanged(ProgressType.Info, "Gameserver Connection:\nChannelname:");
                     // Passing this instance as IConnection routes the server's packets back into
                     // OnReceivePaket.
-                    GSConnection _Connection = new GSConnection((IConnection)this, port, keyValue["oneTimePassword"], keyValue["gameId"]);
-                    _Connection.StartConnection();
+                    GSConnection connection = new GSConnection(this, port, keyValue["oneTimePassword"], keyValue["gameId"]);
+                    connection.StartConnection();
                     break; 
             }
         }

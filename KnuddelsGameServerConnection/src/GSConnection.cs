@@ -64,7 +64,7 @@ namespace KnuddelsGameServerConnection
                 return true;
 
             // The setting GSCONNECTION_HOST (environment variable) names another host.
-            _TcpClient = new TcpClient(Environment.GetEnvironmentVariable("GSCONNECTION_HOST") ?? "knuddels.net", (Port));
+            _TcpClient = new TcpClient(Environment.GetEnvironmentVariable("GSCONNECTION_HOST") ?? "knuddels.net", Port);
             _NStream = _TcpClient.GetStream();
 
             // Set before the first Send, which refuses to write while this is false; if that Send

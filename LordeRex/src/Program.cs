@@ -15,7 +15,7 @@ namespace LordeRex
         {
             SitOut sitOut = new SitOut();
 
-            sitOut.OnProgressChanged += new EventHandler<ProgressChangedEventArgs>(sitOut_OnProgressChanged);
+            sitOut.OnProgressChanged += sitOut_OnProgressChanged;
             sitOut.Login("ExampleUser", "<password>", "Poker Stundenfinale");
             sitOut.Connect(0);
             Console.ReadKey();
